@@ -66,10 +66,6 @@ namespace ProjectorModule
                                 Byte[] spaceApiMessage = System.Text.Encoding.ASCII.GetBytes(data);
 
 
-                                // Publishes the request
-                                Program.tinyMessengerHub.Publish(new EventMessage(this, data));
-
-
                                 //Waits a bit (just as long as the ProjectorResponseTimeOut) to see if the Projector Client has setup a connection with a response
                                 bool projectorConnectionAnswered = false;
                                 string contentReceived = null;
@@ -87,6 +83,9 @@ namespace ProjectorModule
 
                                     projectorConnectionAnswered = true;
                                 }, m => m.Sender != this);
+
+                                // Publishes the request
+                                Program.tinyMessengerHub.Publish(new EventMessage(this, data));
 
                                 int timeoutCounter = 0;
                                 while (projectorConnectionAnswered == false && timeoutCounter < (ProjectorResponseTimeOut * 10))

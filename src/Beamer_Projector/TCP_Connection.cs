@@ -302,6 +302,29 @@ namespace ProjectorModule
                         message = "1";
                     }
                     return message;
+                case "PJLink":
+                    //Power status: 0 = standby, 1 = on, 2 = cooling down, 3 = warming up
+                    if (message.ToLowerInvariant().Contains("powr=0"))
+                    {
+                        message = "0";
+                    }
+                    else if (message.ToLowerInvariant().Contains("powr=1"))
+                    {
+                        message = "1";
+                    }
+                    else if (message.ToLowerInvariant().Contains("powr=2"))
+                    {
+                        message = "3";
+                    }
+                    else if (message.ToLowerInvariant().Contains("powr=3"))
+                    {
+                        message = "2";
+                    }
+                    else
+                    {
+                        message = "-1";
+                    }
+                    return message;
                 default:
                     return "-1";
             }

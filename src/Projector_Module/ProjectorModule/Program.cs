@@ -276,7 +276,7 @@ namespace ProjectorModule
                             t_client = new Thread(() => tinyMessengerHub.Publish(new EventMessage(this, connectionToProjector.SendMessageWithResponse(command, timeout))));
                             t_client.Start();
                         }
-                        else if (m.Content.ToLowerInvariant().Contains("a_status") && projectorConnectionType == "MU500")
+                        else if (m.Content.ToLowerInvariant().Contains("a_status") && projectorConnectionType == "Canon")
                         {
                             t_client = new Thread(() => tinyMessengerHub.Publish(new EventMessage(this, connectionToProjector.SendMessageWithResponse(CanonCommand_audioStatus, timeout))));
                             t_client.Start();

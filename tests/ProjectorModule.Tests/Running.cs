@@ -47,7 +47,15 @@ namespace ProjectorModule.Tests
         public static Process StartProjector(string type, int port, StringBuilder log)
         {
             Process projector = Start(ProjectorDll, log, type, port.ToString());
-            WaitFor(log, "listening");
+            try
+            {
+                WaitFor(log, "listening");
+            }
+            catch
+            {
+                Stop(projector);
+                throw;
+            }
             return projector;
         }
 

@@ -455,7 +455,7 @@ namespace ProjectorModule
                     client.Close();
 
                     // response cleaning
-                    stringResponse = stringResponse.TrimStart(("NTCONTROL 0" + System.Text.Encoding.ASCII.GetString(new byte[] { 0x0D }) + "00").ToCharArray());
+                    stringResponse = Regex.Replace(stringResponse, "^" + Regex.Escape("NTCONTROL 0" + System.Text.Encoding.ASCII.GetString(new byte[] { 0x0D }) + "00"), "");
                     stringResponse = stringResponse.TrimEnd(System.Text.Encoding.ASCII.GetString(new byte[] { 0x0D }).ToCharArray());
 
                     // Returns the stringResponse.

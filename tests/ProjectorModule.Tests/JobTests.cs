@@ -58,8 +58,9 @@ namespace ProjectorModule.Tests
         {
             using (Running run = new Running("Panasonic"))
             {
+                Assert.Equal("000", run.Send("p_status"));
                 run.Send("p_on");
-                Assert.Equal("1", run.Send("p_status"));
+                Assert.Equal("001", run.Send("p_status"));
             }
         }
 

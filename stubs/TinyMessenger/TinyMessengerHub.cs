@@ -1,5 +1,5 @@
 // Stand-in for the TinyMessenger event hub, which no package registry here serves: only the members
-// that ProjectorModule calls, beside the interfaces in src/Norretor/Eventbus/TinyMessenger.cs.
+// that ProjectorModule calls, beside the interfaces in src/TinyMessenger/TinyMessenger.cs.
 using System;
 using System.Collections.Concurrent;
 

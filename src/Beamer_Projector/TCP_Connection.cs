@@ -62,9 +62,6 @@ namespace ProjectorModule
                                 data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
                                 Console.WriteLine("Server | Received from Central: {0}", data);
 
-                                // Translate data to bytes
-                                Byte[] spaceApiMessage = System.Text.Encoding.ASCII.GetBytes(data);
-
 
                                 //Waits a bit (just as long as the ProjectorResponseTimeOut) to see if the Projector Client has setup a connection with a response
                                 bool projectorConnectionAnswered = false;

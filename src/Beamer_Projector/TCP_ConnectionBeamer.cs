@@ -63,9 +63,6 @@ namespace ProjectorModule
                                 data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
                                 Console.WriteLine("Server | Received from Central: {0}", data);
 
-                                // Translate data to bytes
-                                Byte[] spaceApiMessage = System.Text.Encoding.ASCII.GetBytes(data);
-
 
                                 // Publishes the request
                                 Program.tinyMessengerHub.Publish(new EventMessage(this, data));

@@ -444,8 +444,8 @@ namespace ProjectorModule
                     }
                     // Translate the received ASCII bytes to the stringResponse
                     stringResponse = Encoding.ASCII.GetString(fullResponse, 0, fullResponse.Length);
-                    var ignoreErrors = Regex.Escape(stringResponse);
-                    Console.WriteLine("Client | Received from Projector: {0}", ignoreErrors);
+                    var escapedResponse = Regex.Escape(stringResponse);
+                    Console.WriteLine("Client | Received from Projector: {0}", escapedResponse);
 
                     // Close everything.
                     stream.Close();

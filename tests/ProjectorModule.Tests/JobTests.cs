@@ -21,6 +21,7 @@ namespace ProjectorModule.Tests
             using (Running run = new Running("PJLink", "127.0.0.256", projectorListening: false))
             {
                 Assert.True(run.Module.WaitForExit(10000));
+                run.Module.WaitForExit(); // lets the last output lines arrive
                 Assert.Contains("The given IP Address is not valid", run.Output);
                 Assert.DoesNotContain("Server | Start listening", run.Output);
             }
